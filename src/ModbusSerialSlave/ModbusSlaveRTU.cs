@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO.Ports;
 using System.Runtime.CompilerServices;
 using System.Timers;
-using System.Windows.Forms;
 
 namespace ModbusSerialSlave
 {
