@@ -131,28 +131,28 @@ namespace ModbusSerialSlave
             {
                 for (int i = 0; i < len; i++)
                 {
-                    register.values[i] = discreteInputs.values[start + i];
+                    register.values[i] = discreteInputs.values[start - discreteInputs.startAddress + i];
                 }
             }
             else if (registerType == ModbusDataUnit.RegisterType.Coils)
             {
                 for (int i = 0; i < len; i++)
                 {
-                    register.values[i] = coils.values[start + i];
+                    register.values[i] = coils.values[start - coils.startAddress + i];
                 }
             }
             else if (registerType == ModbusDataUnit.RegisterType.InputRegisters)
             {
                 for (int i = 0; i < len; i++)
                 {
-                    register.values[i] = inputRegisters.values[start + i];
+                    register.values[i] = inputRegisters.values[start - inputRegisters.startAddress + i];
                 }
             }
             else if (registerType == ModbusDataUnit.RegisterType.HoldingRegisters)
             {
                 for (int i = 0; i < len; i++)
                 {
-                    register.values[i] = holdingRegisters.values[start + i];
+                    register.values[i] = holdingRegisters.values[start - holdingRegisters.startAddress + i];
                 }
             }
 

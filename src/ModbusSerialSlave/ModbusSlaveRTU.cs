@@ -188,8 +188,7 @@ namespace ModbusSerialSlave
                     buffer |= (byte)((getValues.values[i] == 0) ? 0 : (1 << iMod8));
                 }
 
-                if (trailError)
-                    response[response.Length - 1] = buffer;
+                response[response.Length - 1] = buffer;
             }
             else
             {
@@ -377,7 +376,7 @@ namespace ModbusSerialSlave
             byte[] localFrame;
             if (response == null)
             {
-                localFrame = frame;
+                localFrame = frame[..frameLength];
             }
             else
             {
