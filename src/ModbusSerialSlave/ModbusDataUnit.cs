@@ -116,9 +116,7 @@ namespace ModbusSerialSlave
 
         private void UpdateEndAddress()
         {
-            endAddress = (ushort)(startAddress + valuesCount - 1);
-            if (endAddress > ushort.MaxValue)
-                endAddress = ushort.MaxValue;
+            endAddress = (ushort)Math.Min(startAddress + valuesCount - 1, ushort.MaxValue);
         }
 
         internal bool IsAddressValid(ushort address)

@@ -466,9 +466,11 @@ namespace ModbusSerialSlave
             // Simple waiting period or message is sent.
             if (rtu_state.Equals(RTUState.Initial) || rtu_state.Equals(RTUState.Emission))
             {
-                if (rtu_state.Equals(RTUState.Initial))
-                    OnStateChanged(State.ConnectedState);
+                // Idle comes before ConnectedState is raised, so a request or a disconnect() made on that event is not undone.
+                bool connecting = rtu_state.Equals(RTUState.Initial);
                 rtu_state = RTUState.Idle;
+                if (connecting)
+                    OnStateChanged(State.ConnectedState);
             }
             // The last character has been received and control can be applied.
             else if (rtu_state == RTUState.ControlAndWaiting)
