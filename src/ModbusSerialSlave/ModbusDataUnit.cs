@@ -85,10 +85,10 @@ namespace ModbusSerialSlave
             if (newValues != null)
             {
                 if (length == -1)
-                    length = newValues.Length;
+                    length = newValues.Length - offset;
 
                 int max = offset + length - 1;
-                if (length == 0 || max >= newValues.Length)
+                if (length <= 0 || max >= newValues.Length)
                     throw new ArgumentOutOfRangeException("Invalid offset or length.");
 
                 if (length > 65536)

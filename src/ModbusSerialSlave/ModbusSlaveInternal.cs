@@ -124,6 +124,10 @@ namespace ModbusSerialSlave
 
         private ModbusDataUnit GetSetRegister2(ModbusDataUnit.RegisterType registerType, ushort start, int len)
         {
+            // A type with no map has no values.
+            if (GetSetRegister(registerType) == null)
+                return null;
+
             ModbusDataUnit register = new ModbusDataUnit(registerType, start, len);
             register.values = new ushort[len];
 

@@ -44,6 +44,7 @@ namespace ModbusSerialSlave
                         ssp.DataReceived -= OnPortDataReceived;
                         ssp.ErrorReceived -= OnPortErrorReceived;
                         ssp.Release(this);
+                        ssp = null;
                     }
 
                     // Attach to the new port.
@@ -243,6 +244,7 @@ namespace ModbusSerialSlave
             // Check that data has right size.
             byte dataSize = frame[6];
             if (dataSize != (frameLength - 9)
+                || dataSize < (isCoils ? (valuesCount + 7) / 8 : valuesCount * 2)
                 || valuesCount < 1
                 || ((valuesCount > (isCoils ? 1968 : 123))))
             {
@@ -369,7 +371,8 @@ namespace ModbusSerialSlave
 
         private void SendResponse(byte[] response = null, int offset = 0, int length = -1)
         {
-            if (!(rtu_state == RTUState.ControlAndWaiting))
+            // A broadcast request gets no reply.
+            if (!(rtu_state == RTUState.ControlAndWaiting) || frame[0] == 0)
                 return;
             rtu_state = RTUState.Emission;
 
@@ -487,6 +490,7 @@ namespace ModbusSerialSlave
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void OnPortDataReceived(object sender, byte[] data, int length)
         {
             if (rtu_state == RTUState.Initial)
@@ -505,6 +509,7 @@ namespace ModbusSerialSlave
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void OnTimerEventHanlder(object source, ElapsedEventArgs e)
         {
             counter++;

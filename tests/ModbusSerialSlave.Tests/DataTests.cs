@@ -32,6 +32,10 @@ namespace ModbusSerialSlave.Tests
             Assert.Equal(new ushort[] { 0, 3, 4 }, range.values);
             Assert.False(slave.SetData(new ModbusDataUnit(Holding, 9, new ushort[] { 1, 2 })));
             Assert.False(slave.GetData(new ModbusDataUnit(Holding, 9, 2)));
+
+            // Values taken from an offset run to the end of the array.
+            range.SetValues(new ushort[] { 1, 2, 3 }, 1);
+            Assert.Equal(new ushort[] { 2, 3 }, range.values);
         }
 
         [Fact]
@@ -45,6 +49,7 @@ namespace ModbusSerialSlave.Tests
             });
 
             Assert.Equal(new ushort[] { 6, 7 }, slave.GetDatas(Holding, 101, 2));
+            Assert.Null(slave.GetDatas(ModbusDataUnit.RegisterType.Coils, 0, 1));
         }
 
         [Fact]

@@ -92,11 +92,15 @@ namespace ModbusSerialSlave.Tests
         public void FramesNotForThisSlaveGetNoReplyAndUnknownFunctionsAnException()
         {
             using var line = new SerialLine();
-            line.StartSlave(1);
+            ModbusSlave slave = line.StartSlave(1);
 
             Assert.Null(line.Request(2, 3, 0, 0, 0, 1));
             Assert.Null(line.Send(new byte[] { 1, 3, 0, 0, 0, 1, 0x84, 0x0B }));
             Assert.Null(line.Request(0, 3, 0, 0, 0, 1));
+            // A broadcast write is done but not answered.
+            Assert.Null(line.Request(0, 6, 0, 1, 0, 0x37));
+            Assert.True(slave.GetData(Holding, 1, out ushort value));
+            Assert.Equal(0x37, value);
             Assert.Equal(new byte[] { 1, 0x97, 1 }, line.Request(1, 0x17, 0, 0, 0, 1));
         }
 
