@@ -64,12 +64,12 @@ namespace ModbusSerialSlave
             dataChanged = false;
             if (IsAddressValid(address))
             {
-                ushort value2 = AdaptedValue(value);
+                ushort adaptedValue = AdaptedValue(value);
 
-                if(values[address - startAddress] != value2)
+                if(values[address - startAddress] != adaptedValue)
                 {
                     dataChanged = true;
-                    values[address - startAddress] = value2;
+                    values[address - startAddress] = adaptedValue;
                 }
 
                 return true;
@@ -132,10 +132,10 @@ namespace ModbusSerialSlave
             return value;
         }
 
-        internal static bool InRange(ModbusDataUnit dataUint, ModbusDataUnit rangeUnit)
+        internal static bool InRange(ModbusDataUnit dataUnit, ModbusDataUnit rangeUnit)
         {
-            return ((dataUint != null && rangeUnit != null && dataUint.values != null) &&
-                (rangeUnit.startAddress >= dataUint.startAddress && rangeUnit.endAddress <= dataUint.endAddress));
+            return ((dataUnit != null && rangeUnit != null && dataUnit.values != null) &&
+                (rangeUnit.startAddress >= dataUnit.startAddress && rangeUnit.endAddress <= dataUnit.endAddress));
         }
 
         internal static RegisterType RegisterTypeFromFunction(ModbusFunction func)

@@ -28,7 +28,7 @@ namespace ModbusSerialSlave
         {
             ModbusDataUnit register = new ModbusDataUnit(registerType, address, len);
             // Create register in the same space.
-            register = GetSetRegister2(registerType, address, len);
+            register = GetRegisterRange(registerType, address, len);
 
             if (register != null)
             {
@@ -122,7 +122,7 @@ namespace ModbusSerialSlave
             return register;
         }
 
-        private ModbusDataUnit GetSetRegister2(ModbusDataUnit.RegisterType registerType, ushort start, int len)
+        private ModbusDataUnit GetRegisterRange(ModbusDataUnit.RegisterType registerType, ushort start, int len)
         {
             // A type with no map has no values.
             if (GetSetRegister(registerType) == null)

@@ -108,7 +108,7 @@ namespace ModbusSerialSlave
 
             // Timers.
             timer = new System.Timers.Timer();
-            timer.Elapsed += OnTimerEventHanlder;
+            timer.Elapsed += OnTimerElapsed;
             timer.AutoReset = true;
             // Timer tick = 0.5 * characterTime (valid only for BaudRate <= 19200, fixed tick above).
             if (ssp.BaudRate > 19200)
@@ -156,12 +156,12 @@ namespace ModbusSerialSlave
 
             // Frame size is 2 (Function code & byte count) plus needed bytes.
             byte dataSize;
-            bool trailError = false;
+            bool hasPartialByte = false;
             if (isCoils)
             {
                 dataSize = (byte)(valuesCount / 8);
-                trailError = (valuesCount % 8 != 0);
-                if (trailError)
+                hasPartialByte = (valuesCount % 8 != 0);
+                if (hasPartialByte)
                     dataSize++;
             }
             else dataSize = (byte)(valuesCount * 2);
@@ -334,7 +334,7 @@ namespace ModbusSerialSlave
                 return;
             }
 
-            bool IsRequest = (frame[0] == 0);               // Slave recieve a request in broadcast.
+            bool isBroadcast = (frame[0] == 0);               // Slave recieve a request in broadcast.
 
             var modbusFunction = (ModbusFunction)frame[1];
             var startAddress = (ushort)((frame[2] << 8) | frame[3]);
@@ -347,7 +347,7 @@ namespace ModbusSerialSlave
                 case ModbusFunction.ReadDiscreteInputs:
                 case ModbusFunction.ReadHoldingRegisters:
                 case ModbusFunction.ReadInputRegister:
-                    if (!IsRequest)
+                    if (!isBroadcast)
                     {
                         HandleReadRequest(modbusFunction, startAddress, valuesCount);
                     }
@@ -510,7 +510,7 @@ namespace ModbusSerialSlave
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
-        private void OnTimerEventHanlder(object source, ElapsedEventArgs e)
+        private void OnTimerElapsed(object source, ElapsedEventArgs e)
         {
             counter++;
             if (isT15On && counter % 3 == 0)
