@@ -64,7 +64,7 @@ namespace ModbusSerialSlave
         /// <param name="address">The slave address (must be between 1 and 247).</param>
         public ModbusSlave(string portName, ushort address)
         {
-            if ((address < 1) || (address > 247))
+            if ((address < ModbusConstants.MIN_SLAVE_ADDRESS) || (address > ModbusConstants.MAX_SLAVE_ADDRESS))
             {
                 OnErrorOccurred(Error.ConfigurationError, "Invalid slave address. (Valid: 1-247).");
                 return;

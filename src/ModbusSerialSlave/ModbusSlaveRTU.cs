@@ -111,9 +111,9 @@ namespace ModbusSerialSlave
             timer.Elapsed += OnTimerElapsed;
             timer.AutoReset = true;
             // Timer tick = 0.5 * characterTime (valid only for BaudRate <= 19200, fixed tick above).
-            if (ssp.BaudRate > 19200)
-                timer.Interval = 0.25;
-            else timer.Interval = 5500.0 / ssp.BaudRate;
+            if (ssp.BaudRate > ModbusConstants.HIGH_BAUD_RATE_THRESHOLD)
+                timer.Interval = ModbusConstants.HIGH_BAUD_RATE_CHAR_TIME_UNIT_MSEC;
+            else timer.Interval = ModbusConstants.LOW_BAUD_RATE_CHAR_TIME_FACTOR / ssp.BaudRate;
             counter = 0;
             SetTimers(false, true);
         }
@@ -140,7 +140,7 @@ namespace ModbusSerialSlave
         {
             bool isCoils = (readFunc == ModbusFunction.ReadCoils || readFunc == ModbusFunction.ReadDiscreteInputs);
 
-            if (valuesCount < 1 || valuesCount > (isCoils ? 2000 : 125))
+            if (valuesCount < ModbusConstants.MIN_READ_COUNT || valuesCount > (isCoils ? ModbusConstants.MAX_READ_BIT_COUNT : ModbusConstants.MAX_READ_REG_COUNT))
             {
                 SendException(ModbusException.IllegalDataValue);
                 return;
@@ -246,7 +246,7 @@ namespace ModbusSerialSlave
             if (dataSize != (frameLength - 9)
                 || dataSize < (isCoils ? (valuesCount + 7) / 8 : valuesCount * 2)
                 || valuesCount < 1
-                || ((valuesCount > (isCoils ? 1968 : 123))))
+                || ((valuesCount > (isCoils ? ModbusConstants.MAX_WRITE_BIT_COUNT : ModbusConstants.MAX_WRITE_REG_COUNT))))
             {
                 SendException(ModbusException.IllegalDataValue);
                 return;
@@ -513,12 +513,12 @@ namespace ModbusSerialSlave
         private void OnTimerElapsed(object source, ElapsedEventArgs e)
         {
             counter++;
-            if (isT15On && counter % 3 == 0)
+            if (isT15On && counter % ModbusConstants.TIMER_1_5 == 0)
             {
                 isT15On = false;
                 OnTimer1_5();
             }
-            if (isT35On && counter % 7 == 0)
+            if (isT35On && counter % ModbusConstants.TIMER_3_5 == 0)
             {
                 isT35On = false;
                 OnTimer3_5();
