@@ -36,7 +36,7 @@ namespace ModbusSerialSlave
             SetValues(values);
         }
 
-        public ModbusDataUnit(RegisterType registerType, ushort startAddress, int valuesCount) : this(registerType, startAddress, (ushort[])null)
+        public ModbusDataUnit(RegisterType registerType, ushort startAddress, int valuesCount) : this(registerType, startAddress, null)
         {
             this.valuesCount = valuesCount;
             UpdateEndAddress();

@@ -26,9 +26,7 @@ namespace ModbusSerialSlave
 
         public ushort[] GetDatas(ModbusDataUnit.RegisterType registerType, ushort address, int len)
         {
-            ModbusDataUnit register = new ModbusDataUnit(registerType, address, len);
-            // Create register in the same space.
-            register = GetRegisterRange(registerType, address, len);
+            ModbusDataUnit register = GetRegisterRange(registerType, address, len);
 
             if (register != null)
             {

@@ -540,7 +540,7 @@ namespace ModbusSerialSlave
             ushort crc = 0xFFFF;
             for (int i = offset; i < length; i++)
             {
-                crc ^= (ushort)frame[i];
+                crc ^= frame[i];
                 for (int j = 0; j < 8; j++)
                 {
                     bool carry = (crc & 0x01) == 0x01;
@@ -550,7 +550,7 @@ namespace ModbusSerialSlave
                 }
             }
 
-            return (ushort)crc;
+            return crc;
         }
 
         private class SharedSerialPort
