@@ -175,7 +175,7 @@ namespace ModbusSerialSlave
         /// <param name="e">ModbusSlave instance that triggered the event.</param>
         /// <param name="registerType">Register's type in which the data was written.</param>
         /// <param name="address">Address at which the data was written.</param>
-        /// <param name="size">Data size in bits.</param>
+        /// <param name="size">Number of values written.</param>
         public delegate void DataWrittenEventHandler(ModbusSlave e, ModbusDataUnit.RegisterType registerType, ushort address, int size);
     }
 }
