@@ -128,7 +128,7 @@ namespace ModbusSerialSlave
         {
             // Coils and Discrete Inputs are boolean data : their registers values can only be equal to 0 or 1.
             if (value > 1 && (registerType == RegisterType.Coils || registerType == RegisterType.DiscreteInputs))
-                return (ushort)(value < 1 ? 0 : 1);
+                return 1;
             return value;
         }
 
